@@ -46,11 +46,7 @@ namespace SolreVio.GA.Uploader.Tests
         /// </summary>
         public static string ClosedCollectUrl()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return $"http://127.0.0.1:{port}/g/collect";
+            return $"http://127.0.0.1:{FreePort()}/g/collect";
         }
 
         /// <summary>
@@ -58,10 +54,20 @@ namespace SolreVio.GA.Uploader.Tests
         /// </summary>
         public static Ga4CollectListener StartCollect(out string collectUrl)
         {
-            collectUrl = ClosedCollectUrl();
-            var listener = new Ga4CollectListener(collectUrl.Replace("g/collect", ""));
+            var prefix = $"http://127.0.0.1:{FreePort()}/";
+            collectUrl = $"{prefix}g/collect";
+            var listener = new Ga4CollectListener(prefix);
             listener.Start();
             return listener;
+        }
+
+        private static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         private static SqliteConnection Open(string dbPath)

@@ -9,7 +9,7 @@ namespace SolreVio.GA.Uploader.Helpers
         /// </summary>
         public static void EnsureParentDirectory(string path)
         {
-            var directory = Path.GetDirectoryName(Path.GetFullPath(path));
+            var directory = Path.GetDirectoryName(path);
             if (!string.IsNullOrEmpty(directory))
             {
                 Directory.CreateDirectory(directory);
