@@ -188,7 +188,7 @@ internal class Program
     {
         try
         {
-            var fixedVersionKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\Microsoft\EdgeUpdate\Clients\{F3017226-FE2A-4295-8BDF-00C3A9A7E4C5}");
+            using var fixedVersionKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\Microsoft\EdgeUpdate\Clients\{F3017226-FE2A-4295-8BDF-00C3A9A7E4C5}");
             if (fixedVersionKey != null)
             {
                 var version = fixedVersionKey.GetValue("pv") as string;
@@ -196,7 +196,7 @@ internal class Program
                     return $"Fixed Version {version}";
             }
 
-            var systemInstalledKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\Microsoft\EdgeUpdate\Clients\{56EB18F8-B008-4CBD-B6D2-8C97FE7E9062}");
+            using var systemInstalledKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\Microsoft\EdgeUpdate\Clients\{56EB18F8-B008-4CBD-B6D2-8C97FE7E9062}");
             if (systemInstalledKey != null)
             {
                 var version = systemInstalledKey.GetValue("pv") as string;
@@ -204,7 +204,7 @@ internal class Program
                     return $"System Installed {version}";
             }
 
-            var userInstalledKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\EdgeUpdate\Clients\{56EB18F8-B008-4CBD-B6D2-8C97FE7E9062}");
+            using var userInstalledKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\EdgeUpdate\Clients\{56EB18F8-B008-4CBD-B6D2-8C97FE7E9062}");
             if (userInstalledKey != null)
             {
                 var version = userInstalledKey.GetValue("pv") as string;
