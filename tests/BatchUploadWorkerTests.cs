@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using SolreVio.GA.Uploader.Configuration;
 using SolreVio.GA.Uploader.Services;
@@ -19,7 +21,7 @@ namespace SolreVio.GA.Uploader.Tests
 
         private string ErrorLogPath => Path.Combine(_folder, "error.log");
 
-        private async Task RunWorkerAsync(string collectUrl)
+        private async Task RunWorkerAsync(string collectUrl, int stopAfterMilliseconds = 0)
         {
             var config = new Ga4Config { CollectUrl = collectUrl, UploadIntervalSeconds = 1 };
             using var telemetryService = new Ga4TelemetryService(DbPath);
@@ -29,6 +31,11 @@ namespace SolreVio.GA.Uploader.Tests
             using var worker = new BatchUploadWorker(telemetryService, errorLogger, config, fileLogger, webViewService);
             await webViewService.InitializeAsync();
             worker.Start();
+            if (stopAfterMilliseconds > 0)
+            {
+                await Task.Delay(stopAfterMilliseconds);
+                await worker.StopAsync();
+            }
             await worker.GetWorkerTask()!.WaitAsync(TimeSpan.FromSeconds(30));
         }
 
@@ -54,6 +61,31 @@ namespace SolreVio.GA.Uploader.Tests
 
             Assert.Empty(TestQueue.Ids(DbPath));
             Assert.Contains("| 1 | 3 | null | Max retries exceeded", Assert.Single(File.ReadAllLines(ErrorLogPath)));
+        }
+
+        [Fact]
+        public async Task FailedRowWaitsOneIntervalBeforeItsRetry()
+        {
+            TestQueue.Add(DbPath, ("v=2&tid=G-TEST", 0));
+
+            await RunWorkerAsync(TestQueue.ClosedCollectUrl(), 500);
+
+            Assert.Single(TestQueue.Ids(DbPath));
+        }
+
+        [Fact]
+        public async Task StopDuringASendLeavesTheRowQueued()
+        {
+            // A listener that never accepts keeps the send waiting for an answer.
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            TestQueue.Add(DbPath, ("v=2&tid=G-TEST", 2));
+
+            await RunWorkerAsync($"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/g/collect", 500);
+
+            silent.Stop();
+            Assert.Single(TestQueue.Ids(DbPath));
+            Assert.False(File.Exists(ErrorLogPath));
         }
 
         [Fact]

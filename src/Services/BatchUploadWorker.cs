@@ -81,6 +81,9 @@ namespace SolreVio.GA.Uploader.Services
                     await _fileLogger.LogAsync($"Starting batch upload: {items.Count} items");
 
                     await ProcessBatchAsync(items);
+                    // One upload interval after each batch keeps a failed item from being sent
+                    // again at once.
+                    await Task.Delay(_config.UploadIntervalSeconds * 1000, ct);
                 }
                 catch (OperationCanceledException)
                 {
@@ -93,9 +96,9 @@ namespace SolreVio.GA.Uploader.Services
                     // single queue item.
                     await _errorLogger.LogAsync(0, 0, null, $"Batch processing error: {ex.Message}", "");
                     // This short pause keeps a repeating failure, such as a locked database, from
-                    // spinning the loop. Cancellation during the pause ends the loop through the
-                    // catch above.
-                    await Task.Delay(2000, ct);
+                    // spinning the loop. Cancellation ends the pause without an exception, and the
+                    // loop condition then ends the loop.
+                    await Task.Delay(2000, ct).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
                 }
             }
         }
@@ -148,6 +151,10 @@ namespace SolreVio.GA.Uploader.Services
                         Interlocked.Increment(ref retryCount);
                         await HandleRetryAsync(item);
                     }
+                }
+                catch (OperationCanceledException) when (_cts.IsCancellationRequested)
+                {
+                    // StopAsync cancelled the send: the item stays queued as it was.
                 }
                 catch (Exception ex)
                 {
