@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.Data.Sqlite;
 using SolreVio.GA.Uploader.Configuration;
 using SolreVio.GA.Uploader.Services;
 
@@ -47,7 +46,7 @@ internal class Program
 
         // The mutex name comes from the database path, so two uploaders can run side by side only
         // when they point at different databases.
-        var mutexName = SolreVio.GA.Uploader.Configuration.Ga4Config.ComputeMutexName(dbPath);
+        var mutexName = Ga4Config.ComputeMutexName(dbPath);
         // The mutex is requested as initially owned. createdNew is false when another process
         // already created it, and this process then stops quietly. The using declaration holds it
         // until Main returns.
@@ -212,19 +211,19 @@ internal class Program
                     return $"User Installed {version}";
             }
 
-            var runtimeFolder = System.IO.Path.Combine(AppContext.BaseDirectory, "EBWebView2");
-            if (System.IO.Directory.Exists(runtimeFolder))
+            var runtimeFolder = Path.Combine(AppContext.BaseDirectory, "EBWebView2");
+            if (Directory.Exists(runtimeFolder))
                 return "Fixed Version (EBWebView2 folder found)";
 
             // The loader DLL counts as a runtime only when at least one of the
             // architecture-specific native folders also exists.
-            var dllPath = System.IO.Path.Combine(AppContext.BaseDirectory, "WebView2Loader.dll");
-            if (System.IO.File.Exists(dllPath))
+            var dllPath = Path.Combine(AppContext.BaseDirectory, "WebView2Loader.dll");
+            if (File.Exists(dllPath))
             {
-                var runtimesPath = System.IO.Path.Combine(AppContext.BaseDirectory, "runtimes", "win-x86", "native");
-                var runtimesPathX64 = System.IO.Path.Combine(AppContext.BaseDirectory, "runtimes", "win-x64", "native");
-                var runtimesPathArm64 = System.IO.Path.Combine(AppContext.BaseDirectory, "runtimes", "win-arm64", "native");
-                if (System.IO.Directory.Exists(runtimesPath) || System.IO.Directory.Exists(runtimesPathX64) || System.IO.Directory.Exists(runtimesPathArm64))
+                var runtimesPath = Path.Combine(AppContext.BaseDirectory, "runtimes", "win-x86", "native");
+                var runtimesPathX64 = Path.Combine(AppContext.BaseDirectory, "runtimes", "win-x64", "native");
+                var runtimesPathArm64 = Path.Combine(AppContext.BaseDirectory, "runtimes", "win-arm64", "native");
+                if (Directory.Exists(runtimesPath) || Directory.Exists(runtimesPathX64) || Directory.Exists(runtimesPathArm64))
                     return "Fixed Version (runtimes folder found)";
             }
         }
@@ -254,13 +253,13 @@ internal class Program
 
             // A setup program in the base folder takes precedence over the copy shipped next to
             // the executable.
-            var setupPath = System.IO.Path.Combine(gaBasePath, "MicrosoftEdgeWebview2Setup.exe");
-            if (!System.IO.File.Exists(setupPath))
+            var setupPath = Path.Combine(gaBasePath, "MicrosoftEdgeWebview2Setup.exe");
+            if (!File.Exists(setupPath))
             {
-                setupPath = System.IO.Path.Combine(AppContext.BaseDirectory, "MicrosoftEdgeWebview2Setup.exe");
+                setupPath = Path.Combine(AppContext.BaseDirectory, "MicrosoftEdgeWebview2Setup.exe");
             }
 
-            if (!System.IO.File.Exists(setupPath))
+            if (!File.Exists(setupPath))
             {
                 await AppendAllTextAsync(logPath, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] WebView2 setup executable not found at: {setupPath}{Environment.NewLine}");
                 return false;

@@ -1,13 +1,10 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.Win32;
 using SolreVio.GA.Uploader.Configuration;
 using SolreVio.GA.Uploader.Models;
-using Microsoft.Web.WebView2.Core;
 
 namespace SolreVio.GA.Uploader.Services
 {
@@ -20,7 +17,7 @@ namespace SolreVio.GA.Uploader.Services
     {
         private readonly Ga4TelemetryService _telemetryService;
         private readonly ErrorLogger _errorLogger;
-        private readonly SolreVio.GA.Uploader.Configuration.Ga4Config _config;
+        private readonly Ga4Config _config;
         private readonly FileLogger _fileLogger;
         private readonly WebView2ReportService _webViewService;
         private readonly CancellationTokenSource _cts = new();
@@ -31,7 +28,7 @@ namespace SolreVio.GA.Uploader.Services
         public BatchUploadWorker(
             Ga4TelemetryService telemetryService,
             ErrorLogger errorLogger,
-            SolreVio.GA.Uploader.Configuration.Ga4Config config,
+            Ga4Config config,
             FileLogger fileLogger,
             WebView2ReportService webViewService,
             int maxIdleCycles = 2)
