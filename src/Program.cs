@@ -124,9 +124,8 @@ internal class Program
         await AppendAllTextAsync(earlyLogPath, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] Loggers created{Environment.NewLine}");
 
         await AppendAllTextAsync(earlyLogPath, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] Creating WebViewService...{Environment.NewLine}");
-        // The 30 and 3 are passed straight to the service. The pool size in the next log line is
-        // read from the config, not from these arguments.
-        var webViewService = new WebView2ReportService(ga4Config, fileLogger, webView2CachePath, 30, 3);
+        // A navigation that gets no answer within 30 seconds counts as no response.
+        var webViewService = new WebView2ReportService(ga4Config, fileLogger, webView2CachePath, 30, ga4Config.WebView2PoolSize);
         await AppendAllTextAsync(earlyLogPath, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] WebViewService created, pool size: {ga4Config.WebView2PoolSize}{Environment.NewLine}");
 
         await AppendAllTextAsync(earlyLogPath, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] Creating UploadWorker...{Environment.NewLine}");

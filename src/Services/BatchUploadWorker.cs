@@ -171,7 +171,7 @@ namespace SolreVio.GA.Uploader.Services
             // MaxRetries, which only filters the fetch.
             if (item.RetryCount == 2)
             {
-                await _errorLogger.LogAsync(item.Id, 3, null, $"Max retries exceeded (3rd failure)", item.Payload);
+                await _errorLogger.LogAsync(item.Id, 3, null, "Max retries exceeded (3rd failure)", item.Payload);
                 await _telemetryService.DeleteAsync(item.Id);
                 await _fileLogger.LogAsync($"WebView2 #{item.Id} - Deleted after 3rd failure");
             }
